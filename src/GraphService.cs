@@ -15,6 +15,8 @@ namespace RoomBadge
     public class GraphService
     {
         private static readonly System.Net.Http.HttpClient Http = new();
+        private static string LoginUrl => Environment.GetEnvironmentVariable("ROOMBADGE_LOGIN_URL") ?? "https://login.microsoftonline.com";
+        private static string GraphUrl => Environment.GetEnvironmentVariable("ROOMBADGE_GRAPH_URL") ?? "https://graph.microsoft.com";
 
         private readonly string _tenantId;
         private readonly string _clientId;
@@ -37,7 +39,7 @@ namespace RoomBadge
             if (_accessToken != null && DateTime.UtcNow < _tokenExpiry.AddMinutes(-2))
                 return;
 
-            var url = $"https://login.microsoftonline.com/{_tenantId}/oauth2/v2.0/token";
+            var url = $"{LoginUrl}/{_tenantId}/oauth2/v2.0/token";
             var body = new FormUrlEncodedContent(new[]
             {
                 new KeyValuePair<string, string>("client_id", _clientId),
@@ -74,7 +76,7 @@ namespace RoomBadge
             var start = today.ToString("yyyy-MM-ddT00:00:00");
             var end = today.ToString("yyyy-MM-ddT23:59:59");
 
-            var url = $"https://graph.microsoft.com/v1.0/users/{_roomEmail}/calendarView" +
+            var url = $"{GraphUrl}/v1.0/users/{_roomEmail}/calendarView" +
                       $"?startDateTime={start}&endDateTime={end}&$select=subject,organizer,start,end" +
                       $"&$orderby=start/dateTime" +
                       $"&$top=20";
@@ -114,7 +116,7 @@ namespace RoomBadge
         {
             await EnsureTokenAsync();
 
-            var url = $"https://graph.microsoft.com/v1.0/users/{_roomEmail}/events";
+            var url = $"{GraphUrl}/v1.0/users/{_roomEmail}/events";
 
             var payload = JsonSerializer.Serialize(new
             {
@@ -138,7 +140,7 @@ namespace RoomBadge
             await EnsureTokenAsync();
 
             var now = DateTime.UtcNow;
-            var url = $"https://graph.microsoft.com/v1.0/users/{_roomEmail}/events/{eventId}";
+            var url = $"{GraphUrl}/v1.0/users/{_roomEmail}/events/{eventId}";
 
             var payload = JsonSerializer.Serialize(new
             {
