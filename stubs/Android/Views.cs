@@ -41,8 +41,10 @@ namespace Android.Views
             if (Enabled) _onClick?.OnClick(this);
         }
 
-        internal virtual View? Find(int id, bool shownOnly = false) =>
-            shownOnly && Visibility != ViewStates.Visible || id == 0 || Id != id ? null : this;
+        internal View? Find(int id, bool shownOnly = false) =>
+            shownOnly && Visibility != ViewStates.Visible ? null : id != 0 && Id == id ? this : FindInside(id, shownOnly);
+
+        internal virtual View? FindInside(int id, bool shownOnly) => null;
 
         internal virtual string Describe(string text = "") =>
             $"{GetType().Name} {Res.Name(Id)}{text}{(_background is { } b ? $" bg={b}" : "")}{(Enabled ? "" : " disabled")}";
@@ -51,8 +53,8 @@ namespace Android.Views
     public class ViewGroup : View
     {
         internal List<View> Children { get; } = new();
-        internal override View? Find(int id, bool shownOnly = false) => shownOnly && Visibility != ViewStates.Visible ? null
-            : base.Find(id, shownOnly) ?? Children.Select(c => c.Find(id, shownOnly)).FirstOrDefault(v => v != null);
+        internal override View? FindInside(int id, bool shownOnly) =>
+            Children.Select(c => c.Find(id, shownOnly)).FirstOrDefault(v => v != null);
     }
 
     public class LayoutInflater
