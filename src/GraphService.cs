@@ -149,7 +149,8 @@ namespace RoomBadge
 
             var req = AuthRequest(new HttpMethod("PATCH"), url);
             req.Content = new StringContent(payload, Encoding.UTF8, "application/json");
-            await Http.SendAsync(req);
+            var response = await Http.SendAsync(req);
+            response.EnsureSuccessStatusCode();
         }
     }
 }

@@ -81,12 +81,18 @@ public class JobTests : DeviceTest
     }
 
     [Fact]
-    public void EndMeeting_MovesTheEndToNowThroughGraph()
+    public void EndMeeting_MovesTheEndToNowThroughGraph_GraphRefusalShowsToast()
     {
         StartServers(("Styremøte", -10, 30));
         MainScreenPrefs();
         Launch();
         Until("OPPTATT");
+        var meeting = Calendar[0];
+        lock (Calendar) Calendar.Clear();
+        Run("tap btnEndMeeting");
+        Until("toast Kunne ikke avslutte møtet: Response status code does not indicate success: 404");
+
+        lock (Calendar) Calendar.Add(meeting);
         Run("tap btnEndMeeting");
         Until("LEDIG");
         Assert.InRange(Calendar[0].End, DateTime.UtcNow.AddSeconds(-30), DateTime.UtcNow);
