@@ -210,7 +210,7 @@ namespace RoomBadge
             }
             catch
             {
-                // Nettverksfejl → vis sist kjente data (forblir som er)
+                // Nettverksfeil → vis sist kjente data (forblir som er)
             }
         }
 

@@ -4,14 +4,14 @@ using Java.Lang;
 namespace RoomBadge;
 
 /// <summary>
-/// Interfaccia per controllare il LED nella parte inferiore del Philips 10BDL5054T.
+/// Styrer LED-listen nederst på Philips 10BDL5054T.
 /// </summary>
 public class PhilipsLedService
 {
     private readonly Context _context;
     private bool _isPhilipsDevice;
 
-    // Modello specifico e metodo di comando LED
+    // Modellspesifikk kommando for LED-en
     private const string ACTION_SET_LED = "com.philips.led.SET_COLOR";
     private const string EXTRA_COLOR = "color";
     private const string EXTRA_BRIGHTNESS = "brightness";
@@ -19,13 +19,13 @@ public class PhilipsLedService
     public PhilipsLedService(Context context)
     {
         _context = context;
-        // Rileva automaticamente se è un dispositivo Philips
+        // Finner selv ut om dette er en Philips-enhet
         _isPhilipsDevice = DetectPhilipsHardware();
     }
 
     private bool DetectPhilipsHardware()
     {
-        // Rileva Philips 10BDL5054T tramite proprietà di sistema
+        // Kjenner igjen Philips 10BDL5054T på systemegenskapene
         var manufacturer = Android.OS.Build.Manufacturer?.ToLower();
         var model = Android.OS.Build.Model?.ToLower() ?? "";
         
@@ -35,7 +35,7 @@ public class PhilipsLedService
     }
 
     /// <summary>
-    /// Imposta il LED a un colore specifico.
+    /// Setter LED-en til en bestemt farge.
     /// </summary>
     public void SetLedColor(LedColor color, int brightness = 100)
     {
@@ -49,7 +49,7 @@ public class PhilipsLedService
             intent.PutExtra(EXTRA_BRIGHTNESS, brightness);
             _context.SendBroadcast(intent);
             
-            // Imposta anche le SystemProperties
+            // Setter også SystemProperties
             SetSystemProperty("sys.philips.led.color", ((int)color).ToString());
             SetSystemProperty("sys.philips.led.brightness", brightness.ToString());
         }
@@ -57,7 +57,7 @@ public class PhilipsLedService
     }
 
     /// <summary>
-    /// Spegne il LED.
+    /// Slår av LED-en.
     /// </summary>
     public void TurnOffLed()
     {
