@@ -147,7 +147,7 @@ namespace RoomBadge
                 end = new { dateTime = now.ToString("o"), timeZone = "UTC" }
             });
 
-            var req = AuthRequest(new HttpMethod("PATCH"), url);
+            var req = AuthRequest(HttpMethod.Patch, url);
             req.Content = new StringContent(payload, Encoding.UTF8, "application/json");
             var response = await Http.SendAsync(req);
             response.EnsureSuccessStatusCode();
