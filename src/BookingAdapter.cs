@@ -4,7 +4,6 @@ using Android.Views;
 using Android.Widget;
 using System;
 using System.Collections.Generic;
-using Java.Lang;
 
 namespace RoomBadge
 {
